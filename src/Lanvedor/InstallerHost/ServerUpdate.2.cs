@@ -18,10 +18,8 @@ namespace Lanvedor.InstallerHost
     ///      prüft nicht der Server, sondern die Anwendung hier.
     /// Nur wenn beides übereinstimmt, wird etwas gestartet.
     /// </summary>
-    static class ServerUpdate
+    static partial class ServerUpdate
     {
-        // Adresse des Update-Servers und der öffentliche Prüfschlüssel
-        internal const string Server = "updates.example";
         /// <summary>
         /// DER SubjectPublicKeyInfo of the RSA key that signs the version payload; SchluesselLesen
         /// unpacks it.
@@ -363,21 +361,6 @@ namespace Lanvedor.InstallerHost
             var erg = new byte[laenge];
             Array.Copy(d, start, erg, 0, laenge);
             return erg;
-        }
-
-        /// <summary>
-        /// Ok is set only after every check in Pruefen has passed; otherwise Grund and Fehler say
-        /// why.
-        /// </summary>
-        internal sealed class Plan
-        {
-            public bool Ok;
-            public string Grund = "";
-            public string Fehler = "";
-            public string Version = "";
-            public string Sha256 = "";
-            public string Url = "";
-            public string Datei = "";
         }
     }
 }

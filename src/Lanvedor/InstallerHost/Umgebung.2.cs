@@ -7,7 +7,7 @@ namespace Lanvedor.InstallerHost
     /// <summary>
     /// Bündelt alles, was aus der config.json und aus der Kommandozeile kommt.
     /// </summary>
-    sealed class Umgebung
+    sealed partial class Umgebung
     {
         /// <summary>
         /// Set by the --uninstall switch, and also set whenever the marker file sits beside the
@@ -21,9 +21,6 @@ namespace Lanvedor.InstallerHost
         public int Breite { get; init; }
         public int Hoehe { get; init; }
 
-        /// <summary>Liest einen Wert aus der config.json, mit Vorgabe.</summary>
-        public int Zahl(string name, int vorgabe) => Config[name].AlsZahl(vorgabe);
-
         /// <summary>Liest einen Text aus der config.json, mit Vorgabe.</summary>
         public string Text(string name, string vorgabe)
         {
@@ -31,8 +28,6 @@ namespace Lanvedor.InstallerHost
             string erg = Config[name].AlsText("");
             return string.IsNullOrWhiteSpace(erg) ? vorgabe : erg;
         }
-
-        public bool Schalter(string name, bool vorgabe) => Config[name].AlsSchalter(vorgabe);
 
         public static Umgebung Lesen(string ordner, string[] args)
         {
@@ -60,11 +55,5 @@ namespace Lanvedor.InstallerHost
                 ConfigRoh = roh
             };
         }
-
-        /// <summary>Der Wertbaum aus der config.json.</summary>
-        public JWert Config { get; init; } = JWert.Nichts;
-
-        /// <summary>Der Inhalt der config.json, wie er gelesen wurde.</summary>
-        public string ConfigRoh { get; init; } = "{}";
     }
 }

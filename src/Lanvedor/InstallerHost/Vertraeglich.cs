@@ -42,7 +42,7 @@ namespace Lanvedor.InstallerHost
 
         public static string EigenerPfad
         {
-            get { return Process.GetCurrentProcess().MainModule.FileName; }
+            get { return System.Reflection.Assembly.GetEntryAssembly().Location; }
         }
 
         /// <summary>
