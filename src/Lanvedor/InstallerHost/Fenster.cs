@@ -47,10 +47,10 @@ namespace Lanvedor.InstallerHost
 
         // Fenster ohne Rahmen ziehbar machen.
         [DllImport("user32.dll")]
-        private static extern bool ReleaseCapture();
+        internal static extern bool ReleaseCapture();
 
         [DllImport("user32.dll")]
-        private static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
+        internal static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
 
         [DllImport("user32.dll")]
         private static extern uint GetDpiForWindow(IntPtr hwnd);

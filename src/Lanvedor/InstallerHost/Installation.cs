@@ -383,7 +383,7 @@ internal sealed class Installation {
         _protokoll.Add("        Programm-EXE "+quelle+" → "+verlangt);
     }
 
-    private string ProgrammExe(string ziel) {
+    internal string ProgrammExe(string ziel) {
         string vorgabe=Text("startNachInstall","");
         if (vorgabe!="") { var p=System.IO.Path.Combine(ziel,vorgabe); if (System.IO.File.Exists(p)) return p; }
         // Die eigenen EXEs sind nicht Programm: Deinstallierer und Reparatur liegen im selben
