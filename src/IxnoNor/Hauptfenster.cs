@@ -290,7 +290,7 @@ namespace IxnoNor
             {
                 wirt =
                     "{\n  \"GetDpiForWindow\": " + Bildschirm.Dpi(Handle) + ",\n" +
-                    "  \"DeviceDpi\": " + DeviceDpi + ",\n" +
+                    "  \"DeviceDpi\": " + GeraeteDpi() + ",\n" +
                     "  \"ClientSize\": \"" + ClientSize.Width + "x" + ClientSize.Height + "\",\n" +
                     "  \"Soll\": \"" + _sollBreite + "x" + _sollHoehe + "\",\n" +
                     "  \"DpiBewusstsein\": \"" + Bildschirm.BewusstseinName() + "\"\n}";
@@ -300,6 +300,16 @@ namespace IxnoNor
             catch { }
             BeginInvoke((Action)(() => Close()));
         }
+
+        /// <summary>DeviceDpi; Monos Windows Forms kennt es nicht, dort gilt die DPI des Fensters.</summary>
+        private int GeraeteDpi()
+        {
+            try { return DeviceDpiLesen(); }
+            catch (MissingMethodException) { return Bildschirm.Dpi(Handle); }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int DeviceDpiLesen() { return DeviceDpi; }
 
         /// <summary>Splash weg, Hauptfenster sichtbar.</summary>
         private void HauptfensterZeigen(Konfig cfg)
