@@ -25,7 +25,9 @@ public sealed class Bruecke
     private static volatile string _arbeitFehler = "";
 
     private readonly Fenster _fenster;
-    private readonly WebView2 _web;
+    // Held as Control: the static members are used by the runs without a window, which do not hook
+    // in the bundled WebView2 assemblies, and loading this class must not need them.
+    private readonly Control _web;
     private readonly string _arbeitsOrdner;
     private readonly Umgebung _umgebung;
     private ServerUpdate.Plan? _plan;
@@ -134,7 +136,7 @@ public sealed class Bruecke
 
     private void Melden(string json)
     {
-        try { _fenster.BeginInvoke((Action)(() => { try { _web.CoreWebView2.PostWebMessageAsJson(json); } catch { } })); }
+        try { _fenster.BeginInvoke((Action)(() => { try { ((WebView2)_web).CoreWebView2.PostWebMessageAsJson(json); } catch { } })); }
         catch { }
     }
 

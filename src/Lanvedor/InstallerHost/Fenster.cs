@@ -679,7 +679,7 @@ namespace Lanvedor.InstallerHost
                     var marken = "\"" + string.Join(" ", Program.Marken) + "\"";
                     var inhalt = "{" + Program.Q("marken") + ":" + marken
                                + "," + Program.Q("seite") + ":" + seite
-                               + "," + Program.Q("deviceDpi") + ":" + DeviceDpi
+                               + "," + Program.Q("deviceDpi") + ":" + GeraeteDpi()
                                + "," + Program.Q("clientB") + ":" + ClientSize.Width
                                + "," + Program.Q("clientH") + ":" + ClientSize.Height
                                + "," + Program.Q("sollB") + ":" + _umgebung.Breite + "}";
@@ -1190,8 +1190,19 @@ namespace Lanvedor.InstallerHost
                 if (dpi >= 72 && dpi <= 480) return dpi / 96.0;
             }
             catch { }
-            return DeviceDpi > 0 ? DeviceDpi / 96.0 : 1.0;
+            var geraet = GeraeteDpi();
+            return geraet > 0 ? geraet / 96.0 : 1.0;
         }
+
+        /// <summary>DeviceDpi; 0, wo Windows Forms es nicht kennt (Mono).</summary>
+        private int GeraeteDpi()
+        {
+            try { return DeviceDpiLesen(); }
+            catch (MissingMethodException) { return 0; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int DeviceDpiLesen() => DeviceDpi;
 
         // ===================================================================
         //  Nach dem Ende
