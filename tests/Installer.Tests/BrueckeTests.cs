@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Installer.Tests
 {
+    [Trait("Lauf", "Fenster")] // own xunit run: the window needs Lanvedor not yet loaded in the test process (Mono shares it)
     public class BrueckeTests
     {
         private static string Installieren(string o, string heim, out string links)

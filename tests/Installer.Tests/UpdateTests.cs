@@ -11,6 +11,7 @@ namespace Installer.Tests
     /// The window's update check (Bruecke.UpdatePruefen) against stubs/UpdateServer, which .ci/run
     /// sets up as the README says (host name in /etc/hosts, its certificate trusted by Mono).
     /// </summary>
+    [Trait("Lauf", "Fenster")]
     public class UpdateTests
     {
         private static string Stubs => Path.GetFullPath(Path.Combine(Aufbau.Bin, "..", "..", "..", "..", "..", "stubs", "UpdateServer"));
