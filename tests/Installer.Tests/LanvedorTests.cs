@@ -65,6 +65,25 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void Reparatur_still_stellt_Dateien_wieder_her_und_behaelt_die_Programmdaten()
+        {
+            var o = Aufbau.NeuerOrdner();
+            var heim = Aufbau.Heim(o);
+            var ziel = Path.Combine(o, "ziel");
+            Assert.Equal(0, Aufbau.Mono(heim, Aufbau.Setup("Lanvedor.exe", o, Aufbau.Probe()), "/s", "/D=" + ziel));
+            var daten = Path.Combine(ziel, "lanvedor-programmdaten.bin");
+            long groesse = new FileInfo(daten).Length;
+
+            for (int i = 0; i < 2; i++)
+            {
+                File.Delete(Path.Combine(ziel, "eins.txt"));
+                Assert.Equal(0, Aufbau.Mono(heim, Path.Combine(ziel, "Probe Reparatur.exe"), "--reparieren", "--still"));
+                Assert.Equal("eins", File.ReadAllText(Path.Combine(ziel, "eins.txt")));
+                Assert.Equal(groesse, new FileInfo(daten).Length);
+            }
+        }
+
+        [Fact]
         public void Ohne_Paket_enden_StillesSetup_und_NurInstallieren_mit_ihrem_Fehlercode()
         {
             var o = Aufbau.NeuerOrdner();
