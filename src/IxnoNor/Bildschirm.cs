@@ -24,6 +24,9 @@ namespace IxnoNor
         [DllImport("user32.dll")]
         private static extern uint GetAwarenessFromDpiAwarenessContext(IntPtr k);
 
+        [DllImport("user32.dll")]
+        private static extern bool AreDpiAwarenessContextsEqual(IntPtr a, IntPtr b);
+
         /// <summary>DPI des Monitors, auf dem das Fenster liegt (unter 48 oder unbekannt: 96).</summary>
         public static int Dpi(IntPtr fenster)
         {
@@ -54,8 +57,11 @@ namespace IxnoNor
             try
             {
                 // The thread's context is reduced to an awareness number; 0 to 3 have names, any
-                // other number gives unbekannt, and a failed call gives nicht abfragbar.
-                uint modus = GetAwarenessFromDpiAwarenessContext(GetThreadDpiAwarenessContext());
+                // other number gives unbekannt, and a failed call gives nicht abfragbar. V2 has the
+                // awareness number 2 as well, so it is found by comparing with its context (-4).
+                IntPtr kontext = GetThreadDpiAwarenessContext();
+                if (AreDpiAwarenessContextsEqual(kontext, new IntPtr(-4))) return "PER_MONITOR_AWARE_V2 (richtig)";
+                uint modus = GetAwarenessFromDpiAwarenessContext(kontext);
                 switch (modus)
                 {
                     case 0: return "UNAWARE (Windows skaliert nach - falsch für uns)";

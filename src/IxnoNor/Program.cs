@@ -95,10 +95,11 @@ namespace IxnoNor
             try
             {
                 string exe = Path.GetDirectoryName(Application.ExecutablePath);
-                Paket p = Paket.Oeffnen(Application.ExecutablePath, exe);
-                Konfig k = Konfig.AusText(p.Text("config.json") ?? "");
-                p.Dispose();
-                return k.Bool("adminrechte", true);
+                using (Paket p = Paket.Oeffnen(Application.ExecutablePath, exe))
+                {
+                    Konfig k = Konfig.AusText(p.Text("config.json") ?? "");
+                    return k.Bool("adminrechte", true);
+                }
             }
             catch { return false; }
         }

@@ -40,11 +40,18 @@ namespace Installer.Tests
             var ziel = Path.Combine(o, "ziel");
             Assert.Equal(0, Aufbau.Mono(heim, Aufbau.Setup("Lanvedor.exe", o, Aufbau.Probe()), "/s", "/D=" + ziel));
             Assert.True(File.Exists(Path.Combine(Startmenue(heim), "Probe.lnk")));
+            // Eine Zuordnung, deren ProgID nur aus Leerzeichen besteht, darf keine fremden Klassen mitnehmen.
+            var fremd = Aufbau.Registry(heim, @"Software\Classes\Fremd.Datei");
+            Directory.CreateDirectory(Path.GetDirectoryName(fremd));
+            File.WriteAllText(fremd, "<values>\n<value name=\"\"\ntype=\"string\">Fremd</value>\n</values>");
+            var bericht = Path.Combine(ziel, ".lanvedor-uninstall.json");
+            File.WriteAllText(bericht, File.ReadAllText(bericht).Replace("\"dateiVerknListe\":\"\"", "\"dateiVerknListe\":\"txt= \""));
 
             Assert.Equal(0, Aufbau.Mono(heim, Path.Combine(ziel, "Probe Uninstaller.exe"), "/s"));
 
             Assert.False(File.Exists(Path.Combine(Startmenue(heim), "Probe.lnk")));
             Assert.False(File.Exists(Aufbau.Registry(heim, UninstallKey)));
+            Assert.True(File.Exists(fremd));
         }
 
         [Fact]

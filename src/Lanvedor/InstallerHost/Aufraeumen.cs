@@ -227,9 +227,9 @@ namespace Lanvedor.InstallerHost
             {
                 var ordner = new DirectoryInfo(Path.GetDirectoryName(pfad) ?? "");
                 // True only when the file's folder contains "update" and sits directly under the
-                // temp folder, compared by folder name.
+                // temp folder, compared by full path.
                 if (ordner.Parent == null || ordner.Name.IndexOf("update", StringComparison.OrdinalIgnoreCase) < 0) return false;
-                return string.Equals(ordner.Parent.Name, Path.GetFileName(Temp.TrimEnd('\\')), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(ordner.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(Temp).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }

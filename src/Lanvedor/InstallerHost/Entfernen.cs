@@ -288,14 +288,14 @@ namespace Lanvedor.InstallerHost
 
 
 
-                // The format is "ext=ProgID;ext=ProgID". Pairs with an empty side are skipped. The
-                // comparison with the current default ignores case.
+                // The format is "ext=ProgID;ext=ProgID". Pairs with a side that is empty after trimming
+                // are skipped. The comparison with the current default ignores case.
                 foreach (var paar in dateiVerknListe.Split(new[] { ';' }))
                 {
 
                     string[] teile = paar.Split(new[] { '=' });
 
-                    if (teile.Length < 2 || teile[0] == "" || teile[1] == "") continue;
+                    if (teile.Length < 2 || teile[0].Trim() == "" || teile[1].Trim() == "") continue;
 
                     string end = teile[0].Trim();
 

@@ -45,6 +45,9 @@ namespace Lanvedor.InstallerHost
         [DllImport("gdi32.dll")]
         private static extern IntPtr CreateRoundRectRgn(int l, int o, int r, int u, int breite, int hoehe);
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr objekt);
+
         // Fenster ohne Rahmen ziehbar machen.
         [DllImport("user32.dll")]
         internal static extern bool ReleaseCapture();
@@ -290,7 +293,8 @@ namespace Lanvedor.InstallerHost
                 Image bild;
                 // Bytes lesen, nicht die Datei offen halten.
                 using (var strom = new MemoryStream(File.ReadAllBytes(voll)))
-                    bild = new Bitmap(Image.FromStream(strom));
+                using (var roh = Image.FromStream(strom))
+                    bild = new Bitmap(roh);
 
                 var grund = Farbe("hintergrundFarbe", BackColor);
                 var rand = Farbe("fensterRandFarbe", Color.Transparent);
@@ -418,7 +422,8 @@ namespace Lanvedor.InstallerHost
                 if (d > Width) d = Width;
                 if (d > Height) d = Height;
                 var rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, d, d);
-                if (rgn != IntPtr.Zero) Region = Region.FromHrgn(rgn);
+                // Region.FromHrgn copies the region, so the native handle is deleted afterwards.
+                if (rgn != IntPtr.Zero) { Region = Region.FromHrgn(rgn); DeleteObject(rgn); }
             }
             catch { }
         }

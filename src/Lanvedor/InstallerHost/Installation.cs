@@ -798,7 +798,7 @@ internal sealed class Installation {
             try {
                 // The new pin is placed in the folder of the old one, named like the product
                 // shortcut.
-                string neu=Path.Combine(Path.GetDirectoryName(pin),Verknuepfung+".lnk");
+                string neu=Path.Combine(Path.GetDirectoryName(pin),Saeubern(Verknuepfung)+".lnk");
                 Verknuepfen.Anlegen(neu,exe,Path.GetDirectoryName(exe),SymbolPfad(ziel),ProduktVoll,0,"");
                 // The old pin is only deleted when the new one exists under a different name.
                 if (!string.Equals(neu,pin,StringComparison.OrdinalIgnoreCase) && File.Exists(neu)) { try { File.Delete(pin); } catch {} }

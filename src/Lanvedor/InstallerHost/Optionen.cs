@@ -115,8 +115,8 @@ namespace Lanvedor.InstallerHost
             catch { }
 
             // With nothing saved and no shortcut defaults, the original object is returned,
-            // Herkunft included.
-            if (eintraege.Count == 0) return o;
+            // Herkunft included; only a saved desktop flag is carried over.
+            if (eintraege.Count == 0) return desktop == o.DesktopVerknuepfung ? o : new Optionen { DesktopVerknuepfung = desktop, Reparatur = o.Reparatur, Sprache = o.Sprache, Herkunft = o.Herkunft };
             // A checked desktop main checkbox turns the flag on, but an unchecked one never turns
             // an already-set flag off.
             if (eintraege.Any(c => c.funktion == "desktopVerknuepfung" && c.programm == "" && c.an))

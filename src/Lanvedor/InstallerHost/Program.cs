@@ -290,7 +290,7 @@ internal static class Program
             }
             catch
             {
-                MessageBox.Show(Rueckfall.Meldung("mbAdminReparatur"), "LANVEDOR Installer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (!_stillerLauf) MessageBox.Show(Rueckfall.Meldung("mbAdminReparatur"), "LANVEDOR Installer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
         }

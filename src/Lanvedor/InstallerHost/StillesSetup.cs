@@ -411,6 +411,7 @@ namespace Lanvedor.InstallerHost
                         if (pfad != null && pfad.StartsWith(ziel, StringComparison.OrdinalIgnoreCase)) liste.Add(p);
                     }
                     catch { }
+                    finally { if (!liste.Contains(p)) p.Dispose(); }
                 }
                 if (liste.Count == 0) return;
                 Protokoll("Programm läuft noch - wird beendet: " + liste.Count + " Prozess(e)");
@@ -420,6 +421,7 @@ namespace Lanvedor.InstallerHost
                 var bis = DateTime.Now.AddSeconds(5);
                 while (DateTime.Now < bis && liste.Exists(p => { try { return !p.HasExited; } catch { return false; } })) Thread.Sleep(200);
                 foreach (var p in liste) { try { if (!p.HasExited) { p.Kill(); p.WaitForExit(3000); } } catch { } }
+                foreach (var p in liste) p.Dispose();
             }
             catch { }
         }

@@ -93,10 +93,10 @@ namespace Lanvedor.InstallerHost
                 // A file without version resource reports 0.0.0; that is treated as matching
                 // instead of as older.
                 if (info.FileMajorPart == 0 && info.FileMinorPart == 0 && info.FileBuildPart == 0) return true;
-                var dateiVersion = info.FileMajorPart + "." + info.FileMinorPart + "." + info.FileBuildPart;
+                var dateiVersion = info.FileMajorPart + "." + info.FileMinorPart + "." + info.FileBuildPart + "." + info.FilePrivatePart;
                 var verglichen = Vergleichen(eigene, dateiVersion);
-                // Only major.minor.build are compared. Example: packaged "1.4.2", file 1.4.1 gives
-                // 1, so false and reinstall is allowed.
+                // All four parts are compared, missing ones count as 0. Example: packaged "1.4.2",
+                // file 1.4.1.0 gives 1, so false and reinstall is allowed.
                 return !verglichen.HasValue || verglichen.Value <= 0;
             }
             catch { return true; }

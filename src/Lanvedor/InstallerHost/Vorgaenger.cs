@@ -101,6 +101,7 @@ namespace Lanvedor.InstallerHost
                     if (!p.WaitForExit(2500)) { try { p.Kill(); p.WaitForExit(3000); } catch { } }
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
             Ruhig(() => WeitereProgramme.Entfernen(ordner));
             Ruhig(() => Zusatz.Entfernen(ordner));
