@@ -1029,7 +1029,7 @@ namespace Lanvedor.InstallerHost
     uninstallTun:        function (fb, dok, app, tmp, reg, vkn) { return alsPromise(h.UninstallTun(!!fb, !!dok, !!app, !!tmp, !!reg, vkn !== false)); },
     uninstallSchliessen: function ()          { return alsPromise(h.UninstallSchliessen()); },
     notiz:               function (t)         { return alsPromise(h.Notiz(String(t == null ? '' : t))); },
-    /* Update vom Server (22.10.2026) - siehe ServerUpdate.cs. */
+    /* Update vom Server - siehe ServerUpdate. */
     updatePruefen:       function ()          { return alsPromise(h.UpdatePruefen()).then(function (s) { return ausText(s, { ok: false }); }); },
     updateLaden:         function ()          { return alsPromise(h.UpdateLaden()).then(function (s) { return ausText(s, { ok: false }); }); },
     updateStarten:       function ()          { return alsPromise(h.UpdateStarten()).then(function (s) { return ausText(s, { ok: false }); }); },
