@@ -181,10 +181,10 @@ namespace Lanvedor.InstallerHost
                     // Only download-like extensions are removed. A file whose name has no version
                     // counts as not newer and is removed. The file that is currently running
                     // always stays.
-                    bool uploadAblage = Enumerable.Contains(DownloadEndungen, Path.GetExtension(name), StringComparer.OrdinalIgnoreCase)
+                    bool wegraeumen = Enumerable.Contains(DownloadEndungen, Path.GetExtension(name), StringComparer.OrdinalIgnoreCase)
                         && !string.Equals(datei, eigene, StringComparison.OrdinalIgnoreCase)
                         && !(nr != "" && Vergleich(nr, _version) > 0);
-                    if (uploadAblage) { Weg(datei); continue; }
+                    if (wegraeumen) { Weg(datei); continue; }
                 }
                 // The folder is removed only if the loop emptied it completely.
                 LeerWeg(tmp);
@@ -249,12 +249,12 @@ namespace Lanvedor.InstallerHost
                 // folder itself would be removed.
                 if (Starter.IsMatch(Path.GetFileName(arbeit))) ziele.Add("\"" + arbeit + "\"");
                 // Ein geladenes Updateprogramm liegt in einem eigenen Ordner, den die Ziele nicht erfassen
-                string relaunch = Gelungen && IstGeladenesUpdate(Anwendung.PaketPfad) ? Anwendung.PaketPfad : "";
+                string geladenesUpdate = Gelungen && IstGeladenesUpdate(Anwendung.PaketPfad) ? Anwendung.PaketPfad : "";
                 var verzeichnisse = new StringBuilder();
                 foreach (string ziel in ziele) verzeichnisse.Append("rd /s /q ").Append(ziel).Append(" 2>nul & ");
                 // The relaunched update file goes first, then its own folder with a plain rd. That
                 // rd only succeeds once the folder is empty, so other files in it stay.
-                if (relaunch != "") verzeichnisse.Append("del /f /q \"").Append(relaunch).Append("\" 2>nul & rd \"").Append(Path.GetDirectoryName(relaunch)).Append("\" 2>nul & ");
+                if (geladenesUpdate != "") verzeichnisse.Append("del /f /q \"").Append(geladenesUpdate).Append("\" 2>nul & rd \"").Append(Path.GetDirectoryName(geladenesUpdate)).Append("\" 2>nul & ");
                 var verstreut = new StringBuilder();
                 foreach (string ord in Directory.GetDirectories(Temp, "lanvedor-webview2-*"))
                     if (Laufzeit.IsMatch(Path.GetFileName(ord))) verstreut.Append("rd /s /q \"").Append(ord).Append("\" 2>nul & ");
@@ -264,10 +264,10 @@ namespace Lanvedor.InstallerHost
                     if (File.Exists(datei)) verstreut.Append("del /f /q \"").Append(datei).Append("\" 2>nul & ");
                 }
                 // If there is nothing to delete, no command is started.
-                if (ziele.Count == 0 && relaunch == "" && verstreut.Length == 0) return;
+                if (ziele.Count == 0 && geladenesUpdate == "" && verstreut.Length == 0) return;
                 // Builds a chain like: if not exist "A" if not exist "B" exit. The exit runs only
                 // when every target is already gone.
-                string ende = string.Concat(ziele.Select(p => "if not exist " + p + " ")) + (relaunch != "" ? "if not exist \"" + relaunch + "\" " : "") + "exit";
+                string ende = string.Concat(ziele.Select(p => "if not exist " + p + " ")) + (geladenesUpdate != "" ? "if not exist \"" + geladenesUpdate + "\" " : "") + "exit";
                 // The hidden command retries up to 60 times, about one second apart (ping -n 2
                 // waits roughly a second). Each round reissues every delete and exits early only
                 // once all folders and the relaunched file are gone. Scattered runtime folders and
@@ -299,11 +299,11 @@ namespace Lanvedor.InstallerHost
 
         internal static int Vergleich(string a, string b)
         {
-            var x = a.Split('.'); var yy = b.Split('.');
-            for (int i = 0; i < Math.Max(x.Length, yy.Length); i++)
+            var teileA = a.Split('.'); var teileB = b.Split('.');
+            for (int i = 0; i < Math.Max(teileA.Length, teileB.Length); i++)
             {
-                int n = i < x.Length && int.TryParse(x[i], out var t) ? t : 0;
-                int m = i < yy.Length && int.TryParse(yy[i], out var u) ? u : 0;
+                int n = i < teileA.Length && int.TryParse(teileA[i], out var t) ? t : 0;
+                int m = i < teileB.Length && int.TryParse(teileB[i], out var u) ? u : 0;
                 // Missing or non-numeric parts count as 0, so "1.2" equals "1.2.0". A return of 1
                 // means a is newer.
                 if (n != m) return n >= m ? 1 : -1;

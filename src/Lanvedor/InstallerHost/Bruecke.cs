@@ -49,7 +49,7 @@ public sealed class Bruecke
     }
 
     /// <summary>Unter mehreren EXEs die des Produkts: gleicher Name, sonst ein Name, der ihn enthält, sonst die erste.</summary>
-    internal static string Programm_Waehlen(string[] kandidaten, string produkt)
+    internal static string ProgrammWaehlen(string[] kandidaten, string produkt)
     {
         string Kern(string s) => new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
         var p = Kern(produkt ?? "");

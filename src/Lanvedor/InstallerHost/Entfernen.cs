@@ -119,8 +119,8 @@ namespace Lanvedor.InstallerHost
                 });
 
                 // Removes Capabilities, then removes the regId key itself only when nothing else
-                // is left in it. The check opens r2 and disposes it before the delete.
-                Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(@"Software", true); reg?.DeleteSubKeyTree(regId + @"\Capabilities", false); using var r2 = reg?.OpenSubKey(regId); var leer = r2 != null && r2.SubKeyCount == 0 && r2.ValueCount == 0; r2?.Dispose(); if (leer) reg!.DeleteSubKey(regId, false); });
+                // is left in it. The check opens the key and disposes it before the delete.
+                Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(@"Software", true); reg?.DeleteSubKeyTree(regId + @"\Capabilities", false); using var eintrag = reg?.OpenSubKey(regId); var leer = eintrag != null && eintrag.SubKeyCount == 0 && eintrag.ValueCount == 0; eintrag?.Dispose(); if (leer) reg!.DeleteSubKey(regId, false); });
 
                 Ruhig(() => { using var ra = Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications", true); ra?.DeleteValue(regId, false); });
 
@@ -284,7 +284,7 @@ namespace Lanvedor.InstallerHost
 
             {
                 string klassen = ProbeOrte.Wurzel(ziel) != "" ? @"Software\LANVEDOR-Probe\Classes" : @"Software\Classes";
-                string hkcu2 = ProbeOrte.Wurzel(ziel) != "" ? @"Software\LANVEDOR-Probe" : @"Software";
+                string software = ProbeOrte.Wurzel(ziel) != "" ? @"Software\LANVEDOR-Probe" : @"Software";
 
 
 
@@ -308,7 +308,7 @@ namespace Lanvedor.InstallerHost
 
                         // The earlier default comes from VorherStandard. It has to be read before
                         // line 634 deletes that key.
-                        try { using (var key = Registry.CurrentUser.OpenSubKey(hkcu2 + @"\" + regId + @"\VorherStandard", false)) vorher = key?.GetValue(end) as string ?? ""; } catch { }
+                        try { using (var key = Registry.CurrentUser.OpenSubKey(software + @"\" + regId + @"\VorherStandard", false)) vorher = key?.GetValue(end) as string ?? ""; } catch { }
 
                         using var st = Registry.CurrentUser.OpenSubKey(klassen + @"\." + end, true);
 
@@ -352,12 +352,12 @@ namespace Lanvedor.InstallerHost
 
                 {
 
-                    Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(hkcu2 + @"\" + regId, true); reg?.DeleteSubKeyTree("Capabilities", false); if (reg != null) reg.DeleteSubKeyTree("VorherStandard", false); });
+                    Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(software + @"\" + regId, true); reg?.DeleteSubKeyTree("Capabilities", false); if (reg != null) reg.DeleteSubKeyTree("VorherStandard", false); });
 
                     // The regId key is removed only when it is completely empty, so values that
                     // other code keeps there survive.
-                    Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(hkcu2 + @"\" + regId, false); bool leer = reg != null && reg.SubKeyCount == 0 && reg.ValueCount == 0; if (leer) { using var pf = Registry.CurrentUser.OpenSubKey(hkcu2, true); pf?.DeleteSubKey(regId, false); } });
-                    Ruhig(() => { using var ra = Registry.CurrentUser.OpenSubKey(hkcu2 + @"\RegisteredApplications", true); ra?.DeleteValue(regId, false); });
+                    Ruhig(() => { using var reg = Registry.CurrentUser.OpenSubKey(software + @"\" + regId, false); bool leer = reg != null && reg.SubKeyCount == 0 && reg.ValueCount == 0; if (leer) { using var pf = Registry.CurrentUser.OpenSubKey(software, true); pf?.DeleteSubKey(regId, false); } });
+                    Ruhig(() => { using var ra = Registry.CurrentUser.OpenSubKey(software + @"\RegisteredApplications", true); ra?.DeleteValue(regId, false); });
 
                 }
 
@@ -437,15 +437,15 @@ namespace Lanvedor.InstallerHost
                         // Forward slashes are allowed. Only keys below HKCU\Software are accepted.
                         // "Software" itself (rest empty) is refused, so the whole branch can never
                         // be deleted.
-                        var schnee = registrySchluessel.Replace('/', sep).Trim(sep);
+                        var schluessel = registrySchluessel.Replace('/', sep).Trim(sep);
 
                         // Nur Schlüssel unter HKCU\Software, ohne "..":
 
-                        if (schnee == "" || schnee.Contains("..")) return;
+                        if (schluessel == "" || schluessel.Contains("..")) return;
 
-                        if (!schnee.StartsWith(@"Software" + sep, StringComparison.OrdinalIgnoreCase)) return;
+                        if (!schluessel.StartsWith(@"Software" + sep, StringComparison.OrdinalIgnoreCase)) return;
 
-                        var rest = schnee.Substring(("Software" + sep).Length).Trim(sep);
+                        var rest = schluessel.Substring(("Software" + sep).Length).Trim(sep);
 
                         if (rest == "") return;
 
@@ -538,11 +538,11 @@ namespace Lanvedor.InstallerHost
 
             }
 
-            var schnee = sb.ToString();
+            var kurz = sb.ToString();
 
-            while (schnee.Contains("--")) schnee = schnee.Replace("--", "-");
+            while (kurz.Contains("--")) kurz = kurz.Replace("--", "-");
 
-            return schnee.Trim('-');
+            return kurz.Trim('-');
 
         }
 
@@ -565,15 +565,15 @@ namespace Lanvedor.InstallerHost
 
             var raus = Path.GetInvalidFileNameChars();
 
-            var gewaeschen = new string(name.Where(c => !raus.Contains(c)).ToArray()).Trim();
+            var gesaeubert = new string(name.Where(c => !raus.Contains(c)).ToArray()).Trim();
 
             // Names made only of dots, such as "..", are refused because they would point to the
             // root or to its parent.
-            if (gewaeschen == "" || gewaeschen.Trim('.') == "") return null;
+            if (gesaeubert == "" || gesaeubert.Trim('.') == "") return null;
 
             string wurzelvoll = Path.GetFullPath(wurzel).TrimEnd('\\');
 
-            string ziel = Path.GetFullPath(Path.Combine(wurzelvoll, gewaeschen + endung));
+            string ziel = Path.GetFullPath(Path.Combine(wurzelvoll, gesaeubert + endung));
 
             // The result is accepted only when it sits directly in the root and not in a subfolder
             // or outside.

@@ -338,13 +338,13 @@ namespace Lanvedor.InstallerHost
                         {
                             var kante = new RectangleF(d / 2f, d / 2f,
                                                        r.Width - d - 1f, r.Height - d - 1f);
-                            float dm = Math.Max(1f, radius * fKante - d / 2f) * 2f;
+                            float durchmesser = Math.Max(1f, radius * fKante - d / 2f) * 2f;
                             using (var umriss = new System.Drawing.Drawing2D.GraphicsPath())
                             {
-                                umriss.AddArc(kante.X, kante.Y, dm, dm, 180, 90);
-                                umriss.AddArc(kante.Right - dm, kante.Y, dm, dm, 270, 90);
-                                umriss.AddArc(kante.Right - dm, kante.Bottom - dm, dm, dm, 0, 90);
-                                umriss.AddArc(kante.X, kante.Bottom - dm, dm, dm, 90, 90);
+                                umriss.AddArc(kante.X, kante.Y, durchmesser, durchmesser, 180, 90);
+                                umriss.AddArc(kante.Right - durchmesser, kante.Y, durchmesser, durchmesser, 270, 90);
+                                umriss.AddArc(kante.Right - durchmesser, kante.Bottom - durchmesser, durchmesser, durchmesser, 0, 90);
+                                umriss.AddArc(kante.X, kante.Bottom - durchmesser, durchmesser, durchmesser, 90, 90);
                                 umriss.CloseFigure();
                                 g.DrawPath(pen, umriss);
                             }
@@ -569,9 +569,9 @@ namespace Lanvedor.InstallerHost
 
             // Programminhalt im Hintergrund nachziehen, waehrend die Seite aufgebaut wird.
             // Bei der Deinstallation nicht noetig.
-            bool nr = _umgebung.Uninstall && !_umgebung.Reparatur;
+            bool ohneNutzlast = _umgebung.Uninstall && !_umgebung.Reparatur;
             Program.NutzlastProzent = 0;
-            Program.NutzlastAufgabe = nr
+            Program.NutzlastAufgabe = ohneNutzlast
                 ? Task.FromResult<string>(null)
                 : Task.Run(() =>
                 {
@@ -642,9 +642,9 @@ namespace Lanvedor.InstallerHost
                     for (int versuch = 0; versuch < 60; versuch++)
                     {
                         await Task.Delay(500);
-                        var zuviel = await _web.CoreWebView2.ExecuteScriptAsync(
+                        var bereit = await _web.CoreWebView2.ExecuteScriptAsync(
                             "(!!document.querySelector('.win') && !!document.querySelector('.step.on'))");
-                        if (zuviel != null && zuviel.IndexOf("true", StringComparison.Ordinal) >= 0)
+                        if (bereit != null && bereit.IndexOf("true", StringComparison.Ordinal) >= 0)
                             break;
                     }
                     await Task.Delay(800);
@@ -873,10 +873,10 @@ namespace Lanvedor.InstallerHost
                     try
                     {
                         var aufruf = System.Environment.GetCommandLineArgs();
-                        var ziel = string.Join(" ", aufruf.Skip(1)
+                        var argumente = string.Join(" ", aufruf.Skip(1)
                             .Select(x => "\"" + x + "\""));
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                            Anwendung.EigenerPfad, ziel) { UseShellExecute = true });
+                            Anwendung.EigenerPfad, argumente) { UseShellExecute = true });
                     }
                     catch { }
                     return false;
@@ -902,10 +902,10 @@ namespace Lanvedor.InstallerHost
                     try
                     {
                         var aufruf = System.Environment.GetCommandLineArgs();
-                        var ziel = string.Join(" ", aufruf.Skip(1)
+                        var argumente = string.Join(" ", aufruf.Skip(1)
                             .Select(x => "\"" + x + "\""));
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                            Anwendung.EigenerPfad, ziel) { UseShellExecute = true });
+                            Anwendung.EigenerPfad, argumente) { UseShellExecute = true });
                     }
                     catch { }
                 }
@@ -1148,9 +1148,9 @@ namespace Lanvedor.InstallerHost
 
                 if (seite.Width > 0 && seite.Height > 0)
                 {
-                    int luecke = _umgebung.Breite - seite.Width;
-                    int luecke2 = _umgebung.Hoehe - seite.Height;
-                    if (Math.Abs(luecke) <= 2 && Math.Abs(luecke2) <= 2)
+                    int lueckeBreite = _umgebung.Breite - seite.Width;
+                    int lueckeHoehe = _umgebung.Hoehe - seite.Height;
+                    if (Math.Abs(lueckeBreite) <= 2 && Math.Abs(lueckeHoehe) <= 2)
                     {
                         Notiz("   passt.");
                         break;

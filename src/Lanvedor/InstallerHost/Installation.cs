@@ -123,7 +123,7 @@ internal sealed class Installation {
             throw new InvalidOperationException(meldung+" ("+kopierFehler+")");
         }
         Schritt("Programm-EXE-Name",()=>ProgrammExeRichten(ziel));
-        Schritt("Deinstallierer",()=>DeinstallierierAnlegen(ziel,o,melden));
+        Schritt("Deinstallierer",()=>DeinstalliererAnlegen(ziel,o,melden));
         Schritt("Verknüpfungen",()=>VerknuepfungenAnlegen(ziel,o));
         if (Vorgaenger.Pins.Count>0) Schritt("Taskleisten-Pins",()=>PinsUmbiegen(ziel));
         SymboleNachziehen(ziel);
@@ -338,7 +338,7 @@ internal sealed class Installation {
         string wurzel=System.IO.Path.GetFullPath(ziel).TrimEnd('\\')+"\\";
         var eigen=System.Diagnostics.Process.GetCurrentProcess().Id;
         List<Process> ImZiel() => System.Diagnostics.Process.GetProcesses().Where(p=>{
-            try{ if (p.Id==eigen) return false; var pl=Bruecke.ProzessPfad(p); return pl!=null && pl.StartsWith(wurzel,System.StringComparison.OrdinalIgnoreCase);}
+            try{ if (p.Id==eigen) return false; var pfad=Bruecke.ProzessPfad(p); return pfad!=null && pfad.StartsWith(wurzel,System.StringComparison.OrdinalIgnoreCase);}
             catch{return false;}
         }).ToList();
         var imZiel=ImZiel();
@@ -396,7 +396,7 @@ internal sealed class Installation {
             .Where(f=>!eigene.Any(n=>string.Equals(System.IO.Path.GetFileNameWithoutExtension(n),System.IO.Path.GetFileNameWithoutExtension(f),System.StringComparison.OrdinalIgnoreCase))).ToArray():new string[0];
         // With no candidate this returns a path that may not exist; callers check File.Exists.
         if (kandidaten.Length<1) return System.IO.Path.Combine(ziel,vorgabe);
-        return Bruecke.Programm_Waehlen(kandidaten,Produkt);
+        return Bruecke.ProgrammWaehlen(kandidaten,Produkt);
     }
 
     // Das Symbol fuer Verknuepfungen und Registry: ein mitgeliefertes im Programmordner, sonst
@@ -444,31 +444,31 @@ internal sealed class Installation {
             // inside the program folder or the EXE needs no update.
             if (!System.IO.Path.GetFileName(symbol).StartsWith("lanvedor-programmsymbol",System.StringComparison.OrdinalIgnoreCase)) return;
             if (!System.IO.File.Exists(symbol)) return;
-            var liste=new System.Collections.Generic.List<(string ordner,bool untilOrdner)>{
+            var liste=new System.Collections.Generic.List<(string ordner,bool mitUnterordnern)>{
                 (ProbeOrte.Desktop(ziel),false),(ProbeOrte.Startmenue(ziel),true)};
             // In der Probe liegen Taskleiste und "Senden an" im Spiegel, nicht im echten Profil.
-            string geschuetzt=ProbeOrte.Wurzel(ziel);
+            string probeWurzel=ProbeOrte.Wurzel(ziel);
             // An empty probe root means a real install, so the all-users desktop, program menu,
             // pinned taskbar and SendTo are searched as well.
-            if (geschuetzt=="") {
+            if (probeWurzel=="") {
                 var roaming=System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
                 liste.Add((System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory),false));
                 liste.Add((System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonPrograms),true));
                 liste.Add((System.IO.Path.Combine(roaming,"Microsoft","Internet Explorer","Quick Launch","User Pinned","TaskBar"),false));
                 liste.Add((System.IO.Path.Combine(roaming,"Microsoft","Windows","SendTo"),false));
             } else {
-                liste.Add((System.IO.Path.Combine(geschuetzt,"Taskleiste"),false));
-                liste.Add((System.IO.Path.Combine(geschuetzt,"SendTo"),false));
+                liste.Add((System.IO.Path.Combine(probeWurzel,"Taskleiste"),false));
+                liste.Add((System.IO.Path.Combine(probeWurzel,"SendTo"),false));
             }
             var ziele=liste.ToArray();
-            var zielPlan=ProgrammExe(ziel);
+            var programm=ProgrammExe(ziel);
             int zahl=0;
-            foreach (var (pfad,untilOrdner) in ziele) {
+            foreach (var (pfad,mitUnterordnern) in ziele) {
                 if (string.IsNullOrEmpty(pfad)||!System.IO.Directory.Exists(pfad)) continue;
-                string[] links; try { links=System.IO.Directory.GetFiles(pfad,"*.lnk",untilOrdner?System.IO.SearchOption.AllDirectories:System.IO.SearchOption.TopDirectoryOnly); } catch { continue; }
+                string[] links; try { links=System.IO.Directory.GetFiles(pfad,"*.lnk",mitUnterordnern?System.IO.SearchOption.AllDirectories:System.IO.SearchOption.TopDirectoryOnly); } catch { continue; }
                 // Each shortcut decides for itself whether it belongs to this install; only the
                 // changed ones are counted and logged.
-                foreach (var lnk in links) if (Verknuepfen.SymbolNachziehen(lnk,ziel,symbol,zielPlan)) {zahl++; _protokoll.Add("        Symbol nachgezogen: "+lnk);}
+                foreach (var lnk in links) if (Verknuepfen.SymbolNachziehen(lnk,ziel,symbol,programm)) {zahl++; _protokoll.Add("        Symbol nachgezogen: "+lnk);}
             }
             // The shell is refreshed only when at least one shortcut was changed.
             if (zahl>0) Verknuepfen.SymboleAuffrischen();
@@ -552,9 +552,9 @@ internal sealed class Installation {
         }
         // Ohne Ordner oder mit direktem Eintrag: ins Startmenue-Stammverzeichnis.
         if (!ordner || direkt) {
-            var allesInDenOrdner=System.IO.Path.Combine(StartmenuWurzel(),name+".lnk");
-            bool link2 = Verknuepfen.Anlegen(allesInDenOrdner,exe,ziel,symbol,beschriftung,0,"");
-            _protokoll.Add("        "+(link2 && System.IO.File.Exists(allesInDenOrdner)?"angelegt: ":"NICHT angelegt: ")+allesInDenOrdner);
+            var direktLnk=System.IO.Path.Combine(StartmenuWurzel(),name+".lnk");
+            bool direktAngelegt = Verknuepfen.Anlegen(direktLnk,exe,ziel,symbol,beschriftung,0,"");
+            _protokoll.Add("        "+(direktAngelegt && System.IO.File.Exists(direktLnk)?"angelegt: ":"NICHT angelegt: ")+direktLnk);
         }
         if (desktop) Verknuepfen.Anlegen(System.IO.Path.Combine(ProbeOrte.Desktop(_zielFuerOrte),Saeubern(DesktopName)+".lnk"),exe,ziel,symbol,beschriftung,0,"");
         // Weitere Programme und Spiele.
@@ -600,17 +600,17 @@ internal sealed class Installation {
     // Deinstallierer und Reparatur
     // ------------------------------------------------------------------
 
-    private string DeinstallierierAnlegen(string ziel, Optionen optionen, Action<int,string> melden) {
+    private string DeinstalliererAnlegen(string ziel, Optionen optionen, Action<int,string> melden) {
         if (!Schalter("uninstallerAn",true)) return "";
         var name=Saeubern(Text("uninstallerName",Produkt+" Uninstaller"));
         if (!name.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)) name+=".exe";
-        var ziel2=System.IO.Path.Combine(ziel,name);
+        var deinstallierer=System.IO.Path.Combine(ziel,name);
         // Kopie des eigenen EXE ohne das Programmpaket.
         string selbst; long pos,len;
         if (!Paket.Finden(out selbst,out pos,out len)) throw new System.IO.IOException("Das eigene Programmpaket wurde nicht gefunden.");
         string eigenerPfad=Anwendung.EigenerPfad;
         // The uninstaller is a copy of this EXE without the bundled package.
-        Paket.KleineKopie(eigenerPfad,selbst,pos,len,ziel2);
+        Paket.KleineKopie(eigenerPfad,selbst,pos,len,deinstallierer);
         // Die Programmdaten fuer die Reparatur daneben ablegen.
         string daten; long dpos,dlen;
         if (Paket.NutzlastFinden(out daten,out dpos,out dlen)) Paket.DatenAblegen(daten,dpos,dlen,System.IO.Path.Combine(ziel,"lanvedor-programmdaten.bin"),
@@ -622,7 +622,7 @@ internal sealed class Installation {
         try{ if(!string.Equals(System.IO.Path.GetFullPath(reparatur),System.IO.Path.GetFullPath(eigenerPfad),StringComparison.OrdinalIgnoreCase)) Paket.KleineKopie(eigenerPfad,selbst,pos,len,reparatur); }catch{}
 
         // Angaben fuer den Deinstallierer: was angelegt wurde.
-        var sc=Json.Objekt(new[]{"produkt",Json.Text(Produkt),"produktVoll",Json.Text(ProduktVoll),
+        var angaben=Json.Objekt(new[]{"produkt",Json.Text(Produkt),"produktVoll",Json.Text(ProduktVoll),
             "verknuepfung",Json.Text(Verknuepfung),"startmenuName",Json.Text(StartmenuName),
             "desktopName",Json.Text(DesktopName),"regId",Json.Text(RegId),"ziel",Json.Text(ziel),
             "feedbackUrl",Json.Text(Text("feedbackUrl","")),
@@ -632,7 +632,7 @@ internal sealed class Installation {
             "dokumenteOrdner",Json.Text(Text("dokumenteOrdner","")),
             "registrySchluessel",Json.Text(Text("registrySchluessel","")),
             "oeffnenMit",Json.Text(string.Join(",",OeffnenMitEndungen())),"oeffnenMitExe",Json.Text(OeffnenMitEndungen().Length>0?System.IO.Path.GetFileName(ProgrammExe(ziel)):""),"oeffnenMitProgId",Json.Text(OeffnenMitEndungen().Length>0?OeffnenMitProgId():"")});
-        File.WriteAllText(System.IO.Path.Combine(ziel,".lanvedor-uninstall.json"),sc,Encoding.UTF8);
+        File.WriteAllText(System.IO.Path.Combine(ziel,".lanvedor-uninstall.json"),angaben,Encoding.UTF8);
 
         // Startmenue-Eintrag fuer den Deinstallierer selbst.
         if ((optionen.Hat("startmenuOrdner")?optionen.An("startmenuOrdner"):Schalter("smOrdnerAn",true)) && Schalter("smUninstallLink",true)) {
@@ -642,10 +642,10 @@ internal sealed class Installation {
             if (optionen!=null) _sprache=optionen.Sprache;
             var dname=Saeubern(Rueckfall.Text("deinstallieren",_sprache,Saeubern(Produkt)))+".lnk";
             Rueckfall.AndereFassungenWeg(sm,"deinstallieren",".lnk",dname,Saeubern,Saeubern(Produkt));
-            Verknuepfen.Anlegen(System.IO.Path.Combine(sm,dname),ziel2,ziel,ziel2,
+            Verknuepfen.Anlegen(System.IO.Path.Combine(sm,dname),deinstallierer,ziel,deinstallierer,
                 Rueckfall.Text("entfernen",_sprache,Produkt),0,"");
         }
-        return ziel2;
+        return deinstallierer;
     }
 
     // Eintrag in Apps & Features.
@@ -944,14 +944,14 @@ internal sealed class Installation {
             bool desktop=o.Hat("desktopVerknuepfung")?o.An("desktopVerknuepfung"):o.DesktopVerknuepfung;
             bool ordner=o.Hat("startmenuOrdner")?o.An("startmenuOrdner"):Schalter("smOrdnerAn",true);
             bool direkt=o.Hat("startmenuDirekt")?o.An("startmenuDirekt"):Schalter("smDirektLink",false);
-            var vermutliche=new System.Collections.Generic.List<(string art,string pfad)>();
-            if (ordner) vermutliche.Add(("Startmenü-Ordner",System.IO.Path.Combine(StartmenuOrdner(),name+".lnk")));
+            var erwartet=new System.Collections.Generic.List<(string art,string pfad)>();
+            if (ordner) erwartet.Add(("Startmenü-Ordner",System.IO.Path.Combine(StartmenuOrdner(),name+".lnk")));
             // These expected paths must match the ones VerknuepfungenAnlegen writes, or the check
             // reports false gaps.
-            if (!ordner || direkt) vermutliche.Add(("Startmenü-Eintrag",System.IO.Path.Combine(StartmenuWurzel(),name+".lnk")));
-            if (desktop) vermutliche.Add(("Desktop-Verknüpfung",System.IO.Path.Combine(ProbeOrte.Desktop(_zielFuerOrte),Saeubern(DesktopName)+".lnk")));
+            if (!ordner || direkt) erwartet.Add(("Startmenü-Eintrag",System.IO.Path.Combine(StartmenuWurzel(),name+".lnk")));
+            if (desktop) erwartet.Add(("Desktop-Verknüpfung",System.IO.Path.Combine(ProbeOrte.Desktop(_zielFuerOrte),Saeubern(DesktopName)+".lnk")));
             var fehlen=new System.Collections.Generic.List<string>();
-            foreach (var (art,pfad) in vermutliche) {
+            foreach (var (art,pfad) in erwartet) {
                 bool da=System.IO.File.Exists(pfad);
                 _protokoll.Add("        "+(da?"vorhanden:    ":"FEHLT:        ")+pfad);
                 if (!da) fehlen.Add(art);

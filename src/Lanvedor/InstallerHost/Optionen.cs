@@ -103,11 +103,11 @@ namespace Lanvedor.InstallerHost
                             {
                                 string f = en["funktion"].AlsText("");
                                 if (f == "") f = "keine";
-                                string fp = en["programm"].AlsText("");
+                                string programm = en["programm"].AlsText("");
                                 // Duplicates are matched on function and program together, so one
                                 // function can appear once per program in a list box.
-                                if (Verknuepfungsart(f) && !eintraege.Any(c => c.funktion == f && c.programm == fp))
-                                    eintraege.Add((f, en["pflicht"].AlsSchalter(false) || en["an"].AlsSchalter(false), fp));
+                                if (Verknuepfungsart(f) && !eintraege.Any(c => c.funktion == f && c.programm == programm))
+                                    eintraege.Add((f, en["pflicht"].AlsSchalter(false) || en["an"].AlsSchalter(false), programm));
                             }
                         }
                     }

@@ -277,14 +277,14 @@ internal static class Program
             try
             {
                 // Ziel nicht beschreibbar: erhoben im Nebenlauf installieren.
-                var addatei = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lanvedor-rep-" + DateTime.Now.Ticks + ".json");
-                System.IO.File.WriteAllText(addatei, MitReparatur(optionen));
-                var psi = new ProcessStartInfo(Anwendung.EigenerPfad) { UseShellExecute = true, Verb = "runas", Arguments = "--nur-installieren " + Argument(ziel) + " " + Argument(addatei) };
+                var optionenDatei = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lanvedor-rep-" + DateTime.Now.Ticks + ".json");
+                System.IO.File.WriteAllText(optionenDatei, MitReparatur(optionen));
+                var psi = new ProcessStartInfo(Anwendung.EigenerPfad) { UseShellExecute = true, Verb = "runas", Arguments = "--nur-installieren " + Argument(ziel) + " " + Argument(optionenDatei) };
                 var p = Process.Start(psi);
                 // The program waits so that the temporary options file is deleted only after the
                 // helper has read it.
                 p.WaitForExit();
-                try { System.IO.File.Delete(addatei); } catch { }
+                try { System.IO.File.Delete(optionenDatei); } catch { }
                 Fertigmeldung(p.ExitCode == 0);
                 return p.ExitCode;
             }

@@ -194,7 +194,7 @@ namespace Lanvedor.InstallerHost
             // rewrite does not lose the remembered setup.
             if (string.IsNullOrEmpty(setup)) setup = alt["setup"].AlsText("");
 
-            var dn = new List<string>();
+            var dateien = new List<string>();
             // Paths that differ only in case are written once, and files that do not exist under
             // ziel are left out.
             foreach (var rel in rels.Distinct(StringComparer.OrdinalIgnoreCase))
@@ -202,7 +202,7 @@ namespace Lanvedor.InstallerHost
                 var p = Path.Combine(ziel, rel);
                 // Paths are stored with forward slashes, which Path.Combine and the Windows file
                 // functions in Defekte accept.
-                if (File.Exists(p)) dn.Add(Json.Objekt("p", Json.Text(rel.Replace('\\', '/')), "g", Json.Text(new FileInfo(p).Length.ToString())));
+                if (File.Exists(p)) dateien.Add(Json.Objekt("p", Json.Text(rel.Replace('\\', '/')), "g", Json.Text(new FileInfo(p).Length.ToString())));
             }
             var inhalt = Json.Objekt(
                 "version", Json.Text(version),
@@ -210,7 +210,7 @@ namespace Lanvedor.InstallerHost
                 "produkt", Json.Text(produkt),
                 "kennung", Json.Text(kennung),
                 "setup", Json.Text(setup),
-                "dateien", Json.Feld(dn));
+                "dateien", Json.Feld(dateien));
             // Written as UTF-8 without a byte order mark, replacing any existing list.
             File.WriteAllText(Path.Combine(ziel, ListenName), inhalt, new UTF8Encoding(false));
         }

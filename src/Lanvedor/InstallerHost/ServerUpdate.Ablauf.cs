@@ -55,12 +55,12 @@ namespace Lanvedor.InstallerHost
                 // The OR adds TLS 1.2 to whatever protocols are already enabled instead of
                 // replacing them.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var weg = (HttpWebRequest)WebRequest.Create(
+                var anfrage = (HttpWebRequest)WebRequest.Create(
                     "https://" + Server + "/wp-json/lanvedor/v1/version?produkt=" + Uri.EscapeDataString(kennung));
-                weg.Timeout = 15000;
-                weg.ReadWriteTimeout = 15000;
-                weg.UserAgent = "LANVEDOR-Installer-Update";
-                using (var resp = (HttpWebResponse)weg.GetResponse())
+                anfrage.Timeout = 15000;
+                anfrage.ReadWriteTimeout = 15000;
+                anfrage.UserAgent = "LANVEDOR-Installer-Update";
+                using (var resp = (HttpWebResponse)anfrage.GetResponse())
                 {
                     // GetResponse follows redirects on its own, so the final address is checked
                     // only after it arrives.
@@ -146,12 +146,12 @@ namespace Lanvedor.InstallerHost
         {
             fehler = "";
             string ordner = Path.Combine(Path.GetTempPath(), "lanvedor-update");
-            string namen = plan.Datei != "" ? plan.Datei : "Setup.exe";
+            string name = plan.Datei != "" ? plan.Datei : "Setup.exe";
             // A ".exe" suffix is forced, because Starten launches the file through the shell.
-            if (!namen.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) namen += ".exe";
+            if (!name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name += ".exe";
             // Die Version im Namen: eine schon gestartete Datei von früher wird
             // nicht mit einer anderen überschrieben.
-            string ziel = Path.Combine(ordner, Path.GetFileNameWithoutExtension(namen)
+            string ziel = Path.Combine(ordner, Path.GetFileNameWithoutExtension(name)
                 + (plan.Version != "" ? "-" + plan.Version : "") + ".exe");
 
             try
@@ -169,12 +169,12 @@ namespace Lanvedor.InstallerHost
                         fehler = "Umleitung führt von " + Server + " weg – abgebrochen.";
                         return "";
                     }
-                    var weg = (HttpWebRequest)WebRequest.Create(url);
-                    weg.AllowAutoRedirect = false; // Umleitungen werden selbst geprüft
-                    weg.Timeout = 30000;
-                    weg.ReadWriteTimeout = 60000;
-                    weg.UserAgent = "LANVEDOR-Installer-Update";
-                    resp = (HttpWebResponse)weg.GetResponse();
+                    var anfrage = (HttpWebRequest)WebRequest.Create(url);
+                    anfrage.AllowAutoRedirect = false; // Umleitungen werden selbst geprüft
+                    anfrage.Timeout = 30000;
+                    anfrage.ReadWriteTimeout = 60000;
+                    anfrage.UserAgent = "LANVEDOR-Installer-Update";
+                    resp = (HttpWebResponse)anfrage.GetResponse();
                     int code = (int)resp.StatusCode;
                     if (code >= 300 && code < 400 && schritt < 3
                         && resp.Headers["Location"] != null)

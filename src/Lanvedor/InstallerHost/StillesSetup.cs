@@ -179,12 +179,12 @@ namespace Lanvedor.InstallerHost
 
                 // 9) installieren
                 var inst = new Installation(arbeitSeparat, cfg);
-                int letztePrzent = -100;
+                int letzteProzent = -100;
                 inst.Ausfuehren(ziel, Optionen.Lesen(optionen), (prz, text) =>
                 {
                     // Logs only in steps of at least 10 percent; the start value of -100 makes the
                     // first callback always get logged.
-                    if (prz >= letztePrzent + 10) { letztePrzent = prz; Protokoll("  " + prz + " %  " + text); }
+                    if (prz >= letzteProzent + 10) { letzteProzent = prz; Protokoll("  " + prz + " %  " + text); }
                 });
 
                 foreach (var f in inst.Fehlschlaege) Protokoll("FEHLER  " + f);
@@ -251,7 +251,7 @@ namespace Lanvedor.InstallerHost
 
         private static string Weitergabe(string[] args)
         {
-            var bericht = new List<string>();
+            var argumente = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 // --paket and the value that follows it are skipped together, so the elevated run
@@ -262,12 +262,12 @@ namespace Lanvedor.InstallerHost
                 // elevated run.
                 if (args[i].StartsWith("/D=", StringComparison.OrdinalIgnoreCase)) break; // haengt separat wieder an
                 if (args[i] == Erhoeht) continue;
-                bericht.Add(Program.Q(args[i]));
+                argumente.Add(Program.Q(args[i]));
             }
             // The marker is always appended, so a second elevated run that still lacks admin
             // rights stops with KeineRechte instead of prompting again in a loop.
-            bericht.Add(Erhoeht);
-            return string.Join(" ", bericht);
+            argumente.Add(Erhoeht);
+            return string.Join(" ", argumente);
         }
 
         // ----------------------------------------------------------------
@@ -349,7 +349,7 @@ namespace Lanvedor.InstallerHost
                     if (namen.Any(n => n != "" && desktopName.IsMatch(n))) desktopIcon = true;
                 }
             }
-            var ea = new List<string>();
+            var checkboxen = new List<string>();
             foreach (var element in cfg["elemente"].Werte)
             {
                 foreach (var k in element.Liste)
@@ -362,7 +362,7 @@ namespace Lanvedor.InstallerHost
                         // A checkbox counts as on unless anGesetzt is explicitly no, so a missing
                         // value means on.
                         var an = !k["anGesetzt"].IstNein;
-                        ea.Add(Json.Objekt(new[] { "funktion", Json.Text(fall), "an", Json.Schalter(an) }));
+                        checkboxen.Add(Json.Objekt(new[] { "funktion", Json.Text(fall), "an", Json.Schalter(an) }));
                         if (an && fall == "desktopVerknuepfung") desktopIcon = true;
                     }
                     else if (typ == "kompbox")
@@ -374,7 +374,7 @@ namespace Lanvedor.InstallerHost
                             // A required entry counts as on even when its "an" value is off.
                             var an = e["pflicht"].AlsSchalter(false) || e["an"].AlsSchalter(false);
                             var programm = e["programm"].AlsText("");
-                            ea.Add(programm == ""
+                            checkboxen.Add(programm == ""
                                 ? Json.Objekt(new[] { "funktion", Json.Text(fall), "an", Json.Schalter(an) })
                                 : Json.Objekt(new[] { "funktion", Json.Text(fall), "an", Json.Schalter(an), "programm", Json.Text(programm) }));
                             // Kompbox entries that name their own program do not turn on the main
@@ -384,7 +384,7 @@ namespace Lanvedor.InstallerHost
                     }
                 }
             }
-            return Json.Objekt(new[] { "desktopVerknuepfung", Json.Schalter(desktopIcon), "sprache", Json.Text(sprache), "checkboxen", Json.Feld(ea) });
+            return Json.Objekt(new[] { "desktopVerknuepfung", Json.Schalter(desktopIcon), "sprache", Json.Text(sprache), "checkboxen", Json.Feld(checkboxen) });
         }
 
         // ----------------------------------------------------------------

@@ -61,9 +61,9 @@ namespace Lanvedor.InstallerHost
         {
             try
             {
-                string tb = TaskleistenOrdner(ziel);
-                if (!Directory.Exists(tb)) return;
-                foreach (var lnk in Directory.GetFiles(tb, "*.lnk"))
+                string taskleiste = TaskleistenOrdner(ziel);
+                if (!Directory.Exists(taskleiste)) return;
+                foreach (var lnk in Directory.GetFiles(taskleiste, "*.lnk"))
                 {
                     string z = Verknuepfen.ZielLesen(lnk);
                     if (z == "" || !Darin(Voll(z), ordner)) continue;     // nur unsere Pins, fremde liegen lassen

@@ -53,7 +53,7 @@ namespace Lanvedor.InstallerHost
             var log = new List<string>();
             // Only shortcuts that were really created are recorded, so removal never deletes a
             // file this run did not write.
-            var runden = new List<string>();                 // angelegte Verknüpfungen; Marker IMMER danach
+            var angelegt = new List<string>();                 // angelegte Verknüpfungen; Marker IMMER danach
             foreach (var p in cfg["weitereProgramme"].Liste)
             {
                 string id = p["id"].AlsText("");
@@ -83,7 +83,7 @@ namespace Lanvedor.InstallerHost
                 {
                     bool ok = Verknuepfen.Anlegen(lnk, exePfad, ziel, symbol, name, 0, "");
                     log.Add("        " + (ok && File.Exists(lnk) ? "angelegt: " : "NICHT angelegt: ") + lnk);
-                    if (ok) runden.Add(lnk);
+                    if (ok) angelegt.Add(lnk);
                 }
             }
             // Marker IMMER – auch eine leere Liste, damit ein späteres Abräumen nichts Veraltetes löscht.
@@ -92,7 +92,7 @@ namespace Lanvedor.InstallerHost
                 var sb = new System.Text.StringBuilder("{\"lnk\":[");
                 // Backslashes are escaped before quotes, so "C:\a" is written as "C:\\a" and each
                 // quote gets exactly one escape.
-                sb.Append(string.Join(",", runden.Select(x => "\"" + x.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
+                sb.Append(string.Join(",", angelegt.Select(x => "\"" + x.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
                 sb.Append("]}");
                 // UTF-8 without a byte order mark keeps the first character a brace for the
                 // reader.
