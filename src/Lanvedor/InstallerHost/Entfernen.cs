@@ -306,8 +306,8 @@ namespace Lanvedor.InstallerHost
 
                         string vorher = "";
 
-                        // The earlier default comes from VorherStandard. It has to be read before
-                        // line 634 deletes that key.
+                        // The earlier default comes from VorherStandard. It has to be read before the
+                        // step below deletes that key.
                         try { using (var key = Registry.CurrentUser.OpenSubKey(software + @"\" + regId + @"\VorherStandard", false)) vorher = key?.GetValue(end) as string ?? ""; } catch { }
 
                         using var st = Registry.CurrentUser.OpenSubKey(klassen + @"\." + end, true);

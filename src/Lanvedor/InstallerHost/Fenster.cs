@@ -471,7 +471,7 @@ namespace Lanvedor.InstallerHost
             if (!Paket.Finden(out var daten, out var offset, out var laenge))
             {
                 MessageBox.Show(Rueckfall.Meldung("mbKeinPaket"),
-                                ""+ "LANVEDOR Installer", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                                "LANVEDOR Installer", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 Close();
                 return;
             }
@@ -834,9 +834,8 @@ namespace Lanvedor.InstallerHost
                     _umgeb = await CoreWebView2Environment.CreateAsync(null, datenOrdner, null);
                     await _web.EnsureCoreWebView2Async(_umgeb);
                 }
-                catch (Exception eUmgebung)
+                catch
                 {
-                    _ = eUmgebung;
                     if (!WebView2Installiert()) throw;   // Laufzeit weg: alter Weg
                     // Datenordner belegt (etwa durch eine zweite Kopie): eigener Datenordner
                     Program.Marke("datenordnerBelegt");
@@ -991,7 +990,7 @@ namespace Lanvedor.InstallerHost
 
   /* ---- Was die Seiten aufrufen ------------------------------------- */
   window.api = {
-    istVorschau: false,   // 2.5.0: nur die Builder-Vorschau setzt true
+    istVorschau: false,   // nur die Builder-Vorschau setzt true
     config:              function ()          { return alsPromise(h.Config()).then(function (s) { return anreichern(ausText(s, {})); }); },
     readmeText:          function (ziel, sp)  { return alsPromise(h.ReadmeText(ziel || '', sp || '')).then(function (s) { return ausText(s, { ok: false }); }); },
     readmeOeffnen:       function (ziel, sp)  { return alsPromise(h.ReadmeOeffnen(ziel || '', sp || '')); },
@@ -999,31 +998,31 @@ namespace Lanvedor.InstallerHost
     ordnerListe:         function (pfad)      { return alsPromise(h.OrdnerListe(pfad || '')).then(function (s) { return ausText(s, []); }); },
     ordnerAnlegen:       function (basis, n)  { return alsPromise(h.OrdnerAnlegen(basis || '', n || '')); },
     installieren:        function (ziel, opt) { return alsPromise(h.Installieren(ziel || '', JSON.stringify(opt || {}))); },
-    /* 3.1.5: Stand der Arbeit (fuer die Seite nach einem Renderer-Absturz): {s:'', 'laeuft', 'ok', 'fehler', ziel} */
+    /* Stand der Arbeit (fuer die Seite nach einem Renderer-Absturz): {s:'', 'laeuft', 'ok', 'fehler', ziel} */
     arbeitStand:         function ()          { return alsPromise(h.ArbeitStandLesen()).then(function (s) { return ausText(s, { s: '' }); }); },
     starten:             function (ziel)      { return alsPromise(h.Starten(ziel || '')); },
     oeffnen:             function (ziel, art) { return alsPromise(h.Oeffnen(ziel || '', art || '')); },
     minimieren:          function ()          { return alsPromise(h.Minimieren()); },
     beenden:             function ()          { return alsPromise(h.Beenden()); },
-    /* 2.5.2: 'Diese Version ist bereits installiert' im Design des Setups. */
+    /* 'Diese Version ist bereits installiert' im Design des Setups. */
     versionsHinweis:     function ()          { return alsPromise(h.VersionsHinweis()).then(function (s) { return ausText(s, {}); }); },
     versionsWahl:        function (w)         { return alsPromise(h.VersionsWahl(String(w || ''))); },
-    /* 2.8.5: fremde Dateiendungen - die Seite fragt im Pop-up des Setups. */
+    /* fremde Dateiendungen - die Seite fragt im Pop-up des Setups. */
     standardApps:        function ()          { return alsPromise(h.StandardApps()).then(function (s) { return ausText(s, { endungen: [] }); }); },
     standardAppsOeffnen: function ()          { return alsPromise(h.StandardAppsOeffnen()); },
     uninstallInfo:       function ()          { return alsPromise(h.UninstallInfo()).then(function (s) { return ausText(s, {}); }); },
     programmOrdner:      function ()          { return alsPromise(h.ProgrammOrdner()); },
     programmLaeuft:      function ()          { return alsPromise(h.ProgrammLaeuft()); },
     programmSchliessen:  function ()          { return alsPromise(h.ProgrammSchliessen()); },
-    /* 3.1.5: hart beenden nur auf ausdruecklichen Wunsch; Setup-Fenster nach vorne holen */
+    /* hart beenden nur auf ausdruecklichen Wunsch; Setup-Fenster nach vorne holen */
     programmBeenden:     function ()          { return alsPromise(h.ProgrammBeenden()); },
     nachVorne:           function ()          { return alsPromise(h.NachVorne()); },
-    /* 3.1.7: unsichtbare Hilfsprozesse selbst beenden; Namen der sichtbar laufenden Programme fuer den Hinweis */
+    /* unsichtbare Hilfsprozesse selbst beenden; Namen der sichtbar laufenden Programme fuer den Hinweis */
     hintergrundBeenden:  function ()          { return alsPromise(h.HintergrundBeenden()); },
     laufendeNamen:       function ()          { return alsPromise(h.LaufendeNamen()); },
-    /* 3.2.2: eigene Speichern-Frage des Programms offen? Dann kein Rueckfall-Pop-up */
+    /* eigene Speichern-Frage des Programms offen? Dann kein Rueckfall-Pop-up */
     speichernDialogOffen: function ()         { return alsPromise(h.SpeichernDialogOffen()); },
-    /* 3.2.2: nach dem Update wieder starten (ohne Admin, ggf. mit --tray), Setup bleibt offen */
+    /* nach dem Update wieder starten (ohne Admin, ggf. mit --tray), Setup bleibt offen */
     neuStarten:          function (ziel, arg) { return alsPromise(h.NeuStarten(ziel || '', arg || '')); },
     fensterZiehen:       function () { return h.FensterZiehen(); },
     uninstallTun:        function (fb, dok, app, tmp, reg, vkn) { return alsPromise(h.UninstallTun(!!fb, !!dok, !!app, !!tmp, !!reg, vkn !== false)); },
@@ -1052,7 +1051,7 @@ namespace Lanvedor.InstallerHost
     }
     if (!d || d.art !== 'fortschritt') { return; }
     for (var i = 0; i < handler.length; i++) {
-      try { handler[i]({ proz: d.proz, datei: d.datei, bytes: d.bytes, gesamt: d.gesamt }); } catch (x) { }   // 2.4.9: MB fuer die Seite
+      try { handler[i]({ proz: d.proz, datei: d.datei, bytes: d.bytes, gesamt: d.gesamt }); } catch (x) { }   // MB fuer die Seite
     }
   });
 })();

@@ -460,10 +460,9 @@ internal sealed class Installation {
                 liste.Add((System.IO.Path.Combine(probeWurzel,"Taskleiste"),false));
                 liste.Add((System.IO.Path.Combine(probeWurzel,"SendTo"),false));
             }
-            var ziele=liste.ToArray();
             var programm=ProgrammExe(ziel);
             int zahl=0;
-            foreach (var (pfad,mitUnterordnern) in ziele) {
+            foreach (var (pfad,mitUnterordnern) in liste) {
                 if (string.IsNullOrEmpty(pfad)||!System.IO.Directory.Exists(pfad)) continue;
                 string[] links; try { links=System.IO.Directory.GetFiles(pfad,"*.lnk",mitUnterordnern?System.IO.SearchOption.AllDirectories:System.IO.SearchOption.TopDirectoryOnly); } catch { continue; }
                 // Each shortcut decides for itself whether it belongs to this install; only the

@@ -25,8 +25,7 @@ internal static class Program
     /// </summary>
     internal static string Q(string n)
     {
-        var q = ((char)34).ToString();
-        return q + n + q;
+        return "\"" + n + "\"";
     }
 
     /// <summary>Ein Argument für die Befehlszeile in Anführungszeichen setzen, mit Maskierung von Anführungszeichen und Backslashes davor.</summary>
@@ -378,7 +377,7 @@ internal static class Program
                     return 1;
                 // Unpacking fills only 0-40 % of the progress range; the installation reports the
                 // rest. For example, 50 % unpacked is reported as 20.
-                Paket.Auspacken(nd, ns, nl, ordner, (p, d) => FortschrittMelden(meldeDatei, p * 40 / 100, "Entpacke: " + Paket.OhneNutzlastOrdner(d)), Paket.IstProgrammInhalt);
+                Paket.Auspacken(nd, ns, nl, ordner, (p, d) => FortschrittMelden(meldeDatei, p * Installation.AnteilAuspacken / 100, "Entpacke: " + Paket.OhneNutzlastOrdner(d)), Paket.IstProgrammInhalt);
             }
             // 3) Konfiguration und Optionen lesen
             var cfg = "{}";

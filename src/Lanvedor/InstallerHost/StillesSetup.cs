@@ -135,7 +135,7 @@ namespace Lanvedor.InstallerHost
                     // The marker means this process is already the elevated restart; asking again
                     // here could repeat the prompt endlessly.
                     if (args.Contains(Erhoeht)) { Protokoll("FEHLER  Auch nach der Admin-Abfrage keine Adminrechte."); return KeineRechte; }
-                    var r = Program.RechteStarter(); var exe = r.Item1; var zusatz = r.Item2;
+                    var (exe, zusatz) = Program.RechteStarter();
                     // The exit code of the elevated run is passed through unchanged as this run's
                     // own result.
                     try { return ErhoehtNeuStarten(exe, Weitergabe(args) + zusatz + " /D=" + ziel); }

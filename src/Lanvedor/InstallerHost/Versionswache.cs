@@ -240,10 +240,10 @@ namespace Lanvedor.InstallerHost
         {
             switch (e)
             {
-                case Ergebnis.Neuer: return 10;
-                case Ergebnis.Gleich: return 9;
+                case Ergebnis.Neuer: return StillesSetup.NeuereInstalliert;
+                case Ergebnis.Gleich: return StillesSetup.BereitsInstalliert;
             }
-            return 0;
+            return StillesSetup.Erfolg;
         }
 
         internal static string RegId(JWert cfg)
