@@ -60,7 +60,7 @@ namespace IxnoNor
                 // other number gives unbekannt, and a failed call gives nicht abfragbar. V2 has the
                 // awareness number 2 as well, so it is found by comparing with its context (-4).
                 IntPtr kontext = GetThreadDpiAwarenessContext();
-                if (AreDpiAwarenessContextsEqual(kontext, new IntPtr(-4))) return "PER_MONITOR_AWARE_V2 (richtig)";
+                if (AreDpiAwarenessContextsEqual(kontext, Program.ProMonitorV2)) return "PER_MONITOR_AWARE_V2 (richtig)";
                 uint modus = GetAwarenessFromDpiAwarenessContext(kontext);
                 switch (modus)
                 {

@@ -200,21 +200,21 @@ namespace IxnoNor
         /// </summary>
         private async Task AnSeiteAusrichten(Microsoft.Web.WebView2.Core.CoreWebView2 kern)
         {
-            for (var x = 0; x < 3; x++)
+            for (var versuch = 0; versuch < 3; versuch++)
             {
                 try
                 {
-                    var spalte = await kern.ExecuteScriptAsync("window.innerWidth");
-                    var zeile4 = await kern.ExecuteScriptAsync("window.innerHeight");
-                    double ic, zf;
-                    if (double.TryParse(spalte, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out ic)
-                        && double.TryParse(zeile4, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out zf)
-                        && ic > 0 && zf > 0
-                        && (Math.Abs(ic - _sollBreite) >= 1 || Math.Abs(zf - _sollHoehe) >= 1))
+                    var breiteText = await kern.ExecuteScriptAsync("window.innerWidth");
+                    var hoeheText = await kern.ExecuteScriptAsync("window.innerHeight");
+                    double breite, hoehe;
+                    if (double.TryParse(breiteText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out breite)
+                        && double.TryParse(hoeheText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out hoehe)
+                        && breite > 0 && hoehe > 0
+                        && (Math.Abs(breite - _sollBreite) >= 1 || Math.Abs(hoehe - _sollHoehe) >= 1))
                     {
                         var soll = new System.Drawing.Size(
-                            (int)Math.Round(ClientSize.Width  * _sollBreite / ic),
-                            (int)Math.Round(ClientSize.Height * _sollHoehe  / zf));
+                            (int)Math.Round(ClientSize.Width  * _sollBreite / breite),
+                            (int)Math.Round(ClientSize.Height * _sollHoehe  / hoehe));
                         if (soll != ClientSize)
                         {
                             ClientSize = soll;
@@ -245,7 +245,7 @@ namespace IxnoNor
             string seite;
             try
             {
-                var json = await kern.ExecuteScriptAsync(@"
+                seite = await kern.ExecuteScriptAsync(@"
 (function () {
   function box(id) {
     var el = document.getElementById(id);
@@ -274,7 +274,6 @@ namespace IxnoNor
     freieElemente: document.querySelectorAll('.win .elemente .el').length
   }, null, 2);
 })();");
-                seite = json;
                 try
                 {
                     var ser = new System.Web.Script.Serialization.JavaScriptSerializer();

@@ -22,7 +22,7 @@ namespace IxnoNor
     /// </summary>
     internal static class Program
     {
-        private static readonly IntPtr ProMonitorV2 = new IntPtr(-4);
+        internal static readonly IntPtr ProMonitorV2 = new IntPtr(-4);
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern bool SetProcessDpiAwarenessContext(IntPtr wert);
@@ -94,8 +94,8 @@ namespace IxnoNor
         {
             try
             {
-                string exe = Path.GetDirectoryName(Application.ExecutablePath);
-                using (Paket p = Paket.Oeffnen(Application.ExecutablePath, exe))
+                string exeOrdner = Path.GetDirectoryName(Application.ExecutablePath);
+                using (Paket p = Paket.Oeffnen(Application.ExecutablePath, exeOrdner))
                 {
                     Konfig k = Konfig.AusText(p.Text("config.json") ?? "");
                     return k.Bool("adminrechte", true);
