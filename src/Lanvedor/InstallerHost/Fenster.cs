@@ -34,7 +34,7 @@ namespace Lanvedor.InstallerHost
         internal const string WiederherstellSkript = "(function(){\n  var api = window.api; if (!api || !api.arbeitStand) { return; }\n  function zeigeId(id){ try { if (typeof zeige === 'function' && document.getElementById(id)) { zeige(id); return true; } } catch (e) {} return false; }\n  function anwenden(st){\n    if (!st || !st.s) { return; }\n    var fertig = st.s === 'ok' || st.s === 'fehler';\n    try { var di = document.getElementById('dirInput'); if (di && st.ziel) { di.value = st.ziel; } } catch (e) {}\n    if (document.getElementById('upDone')) { if (fertig) { try { erledigt = true; } catch (e) {} } zeigeId(fertig ? 'upDone' : 'upWork'); }\n    else if (document.getElementById('rpDone')) { zeigeId(fertig ? 'rpDone' : 'rpWork'); }\n    else if (document.getElementById('stDone')) { zeigeId(fertig ? 'stDone' : 'stWork'); }\n    else { try { if (typeof REIHENFOLGE !== 'undefined') { var i = REIHENFOLGE.indexOf(fertig ? 'done' : 'installing'); if (i >= 0) { idx = i; zeichne(); } } } catch (e) {} }\n    if (!fertig) { setTimeout(function(){ api.arbeitStand().then(anwenden); }, 700); }\n  }\n  api.arbeitStand().then(anwenden);\n})();";
 
         // WebView2-Umgebung im Speicher halten.
-        private CoreWebView2Environment _umgeb;
+        private CoreWebView2Environment _webUmgebung;
 
         // Fruehbild: das Hintergrundbild, bis die Seite steht.
         private Control _fruehbild;
@@ -831,8 +831,8 @@ namespace Lanvedor.InstallerHost
                     throw new InvalidOperationException("WebView2-Laufzeit nicht installiert");
                 try
                 {
-                    _umgeb = await CoreWebView2Environment.CreateAsync(null, datenOrdner, null);
-                    await _web.EnsureCoreWebView2Async(_umgeb);
+                    _webUmgebung = await CoreWebView2Environment.CreateAsync(null, datenOrdner, null);
+                    await _web.EnsureCoreWebView2Async(_webUmgebung);
                 }
                 catch
                 {
@@ -857,8 +857,8 @@ namespace Lanvedor.InstallerHost
                                               "lanvedor-setup-" + Process.GetCurrentProcess().Id);
                     Directory.CreateDirectory(ersatz);
                     EigenerDatenordner = ersatz;
-                    _umgeb = await CoreWebView2Environment.CreateAsync(null, ersatz, null);
-                    await _web.EnsureCoreWebView2Async(_umgeb);
+                    _webUmgebung = await CoreWebView2Environment.CreateAsync(null, ersatz, null);
+                    await _web.EnsureCoreWebView2Async(_webUmgebung);
                 }
                 Program.Marke("umgebungDa");
                 AbsturzBeobachten();
@@ -1262,14 +1262,14 @@ namespace Lanvedor.InstallerHost
                         // Name: lanvedor-installer-<Prozessnummer>-<Ticks>
                         var bausteine = Path.GetFileName(ordner).Split('-');
                         if (bausteine.Length < 4) continue;
-                        int akt;
-                        if (!int.TryParse(bausteine[2], out akt)) continue;
-                        if (akt == eigene) continue;
+                        int nummer;
+                        if (!int.TryParse(bausteine[2], out nummer)) continue;
+                        if (nummer == eigene) continue;
                         if ((jetzt - Directory.GetCreationTime(ordner)).TotalMinutes < 1) continue;
                         try
                         {
                             // Laeuft der Prozess noch? Dann nicht anruehren.
-                            using (Process.GetProcessById(akt)) { continue; }
+                            using (Process.GetProcessById(nummer)) { continue; }
                         }
                         catch (ArgumentException) { /* nicht mehr da - Rest aufraeumen */ }
                         Directory.Delete(ordner, true);

@@ -81,8 +81,8 @@ internal sealed class Installation {
         string s=Text("regId",""); if (s!="") return s;
         // Only letters and digits are kept: "My App 2" gives "LANVEDOR-MyApp2", and an empty
         // result gives "LANVEDOR-Programm".
-        string safe=new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Produkt, c=>char.IsLetterOrDigit(c))));
-        return "LANVEDOR-"+(safe==""?"Programm":safe);
+        string bereinigt=new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Produkt, c=>char.IsLetterOrDigit(c))));
+        return "LANVEDOR-"+(bereinigt==""?"Programm":bereinigt);
     }}
 
     // ------------------------------------------------------------------

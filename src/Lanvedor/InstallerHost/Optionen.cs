@@ -133,7 +133,7 @@ namespace Lanvedor.InstallerHost
 
         public static Optionen Lesen(string json)
         {
-            var roh = new Optionen();
+            var vorgabe = new Optionen();
             try
             {
                 // An empty or blank string is read as an empty object, which yields all defaults
@@ -156,7 +156,7 @@ namespace Lanvedor.InstallerHost
                     Checkboxen = liste
                 };
             }
-            catch { return roh; }
+            catch { return vorgabe; }
         }
     }
 }

@@ -142,11 +142,11 @@ internal static class Program
     private static void Main(string[] args)
     {
         // Pfad einer ggf. nachgeladenen Paketdatei
-        var pi = Array.IndexOf(args, "--paket");
-        if (pi >= 0 && pi + 1 < args.Length && File.Exists(args[pi + 1])) Anwendung.PaketPfad = args[pi + 1];
+        var paketIndex = Array.IndexOf(args, "--paket");
+        if (paketIndex >= 0 && paketIndex + 1 < args.Length && File.Exists(args[paketIndex + 1])) Anwendung.PaketPfad = args[paketIndex + 1];
         ReparaturModus = Array.IndexOf(args, "--reparieren") >= 0;
         // Bereits ausgepackter Arbeitsordner - das Entpacken entfällt dann.
-        int ai = Array.IndexOf(args, "--arbeit"); if (ai >= 0 && ai + 1 < args.Length) _fertigAusgepackt = args[ai + 1];
+        int arbeitIndex = Array.IndexOf(args, "--arbeit"); if (arbeitIndex >= 0 && arbeitIndex + 1 < args.Length) _fertigAusgepackt = args[arbeitIndex + 1];
         // Fester Nebenlauf: eine Instanz installiert im Stillen und meldet den Stand in eine Datei.
         if (args.Length >= 3 && args[0] == "--nur-installieren") { Environment.Exit(StillInstallieren(args[1], args[2])); return; }
 
